@@ -759,7 +759,7 @@ WHERE status = 'sent'
         }
     }
 
-    public (int patients, int tests, int orders, int pending) Counts()
+    public (int Patients, int Tests, int Orders, int PendingUploads) Counts()
     {
         int Scalar(string sql)
         {

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text.Json;
 using Valnoro.ApiClient;
 using Valnoro.Core;
@@ -97,7 +98,7 @@ public static class OfflineWriteService
 
         try
         {
-            var env = await AppSession.Current.Api.PostJsonAsync("api/v1/patients", body, cancellationToken: ct)
+            var env = await AppSession.Current.Api.PostJsonAsync("api/v1/patients", body, ct: ct)
                 .ConfigureAwait(false);
             // Accepts a reply wrapped in "patient" or a bare patient object.
             var data = env.TryGetProperty("patient", out var pat) ? pat : env;
@@ -114,7 +115,7 @@ public static class OfflineWriteService
             // ServerPatientId 0, not null.
             if (serverId > 0)
             {
-                AppSession.Current.Db.UpsertPatientFromServer(serverId, clientId: null, mr, fullName, gender, null, city);
+                AppSession.Current.Db.UpsertPatientFromServer(serverId, preferredLocalId: null, mr, fullName, gender, null, city);
             }
 
             // Online results have no local id; callers must use ServerPatientId.
@@ -176,7 +177,7 @@ public static class OfflineWriteService
             var env = await AppSession.Current.Api.PostJsonAsync(
                     "api/v1/doctors",
                     new { full_name = name },
-                    cancellationToken: ct)
+                    ct: ct)
                 .ConfigureAwait(false);
             var data = env.TryGetProperty("doctor", out var doc) ? doc : env;
             var serverId = data.TryGetProperty("id", out var sid) ? sid.GetInt32() : 0;

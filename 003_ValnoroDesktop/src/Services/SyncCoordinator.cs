@@ -66,7 +66,7 @@ public sealed class SyncCoordinator
             var serverId = row.GetProperty("id").GetInt32();
             _db.UpsertPatientFromServer(
                 serverId: serverId,
-                id: "srv-" + serverId,
+                preferredLocalId: "srv-" + serverId,
                 mrId: row.GetProperty("mr_id").GetString() ?? "",
                 fullName: row.GetProperty("full_name").GetString() ?? "",
                 gender: row.GetProperty("gender").GetString() ?? "",
@@ -101,7 +101,7 @@ public sealed class SyncCoordinator
                 code: row.GetProperty("code").GetString() ?? "",
                 name: row.GetProperty("name").GetString() ?? "",
                 pricePaisa: row.GetProperty("price_paisa").GetInt32(),
-                categoryName: row.GetProperty("category_name").GetString() ?? "",
+                category: row.GetProperty("category_name").GetString() ?? "",
                 status: row.GetProperty("status").GetString() ?? "active");
         }
 
