@@ -521,8 +521,9 @@ ON CONFLICT(id) DO UPDATE SET
 
         // A seal dated more than ten years before minServerTimeUtc is ignored, not rejected. With
         // a minimum in year N, a seal from year N−11 returns null, while one from N−9 goes on to
-        // the signature check.
-        if (sealedAt < minServerTimeUtc.AddYears(-10)) return null;
+        // the signature check. The years are added to the seal's time, so DateTime.MinValue (no
+        // minimum) stays in range.
+        if (sealedAt.AddYears(10) < minServerTimeUtc) return null;
         // A mismatch throws instead of returning null, so callers can tell an edited row from an
         // absent or stale seal. The HMAC key comes from the lab password, so a seal written under
         // one password also fails here once the key store returns a different one.
