@@ -50,7 +50,7 @@ public sealed class AppSession : IDisposable
     /// </summary>
     public static async Task<AppSession> SignInAsync(string apiBase, LoginResult login, CancellationToken ct = default)
     {
-        var session = new AppSession { Api = new ValnoroApiClient(apiBase) };
+        var session = new AppSession { Api = new ValnoroApiClient(apiBase), ApiBase = apiBase };
 
         if (string.IsNullOrEmpty(login.AccessToken))
             throw new InvalidOperationException("Sign-in did not return an access token.");
@@ -250,10 +250,13 @@ public sealed class AppSession : IDisposable
         session.DeviceUuid = uuid;
         session.Api.SetDeviceUuid(uuid);
 
-        // On failure no access token is set; the session still opens.
+        // On failure no access token is set and the profile stays "(offline)"; the session still
+        // opens. When the refresh succeeds, the profile is loaded as SignInAsync does.
+        session.UserName = "(offline)";
         try
         {
             await session.TryRefreshTokenAsync(ct).ConfigureAwait(false);
+            await session.RefreshProfileAsync(ct).ConfigureAwait(false);
         }
         catch
         {
@@ -261,7 +264,6 @@ public sealed class AppSession : IDisposable
         }
 
         session.Sync = new SyncCoordinator(session.Api, session.Db);
-        session.UserName = "(offline)";
         Current = session;
         return session;
     }
@@ -306,10 +308,12 @@ public sealed class AppSession : IDisposable
     }
 
     /// <summary>
-    /// Unlike Dispose, this also clears the stored vaults for this lab and resets Current.
+    /// Unlike Dispose, this also clears the stored vaults for this lab, forgets it as the last
+    /// laboratory (so the next start stays on the sign-in form) and resets Current.
     /// </summary>
     public void SignOutLocal()
     {
+        DesktopSettings.SaveLastLaboratoryId(0);
         SessionVault.Clear(LaboratoryId);
         EntitlementVault.Clear(LaboratoryId);
         Gate.Clear();
