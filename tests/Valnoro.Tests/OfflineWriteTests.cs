@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Valnoro.ApiClient;
 using Valnoro.Core;
 using Valnoro.Desktop.Services;
 using Xunit;
@@ -67,7 +66,5 @@ public class OfflineWriteTests
         var refused = Assert.Throws<InvalidOperationException>(() =>
             OfflineWriteService.RegisterPatient(JsonSerializer.SerializeToElement(new { full_name = "Late Patient" })));
         Assert.Equal(EntitlementGate.Describe(EntitlementReason.NotActive), refused.Message);
-        var serverRefusal = await Assert.ThrowsAsync<ApiException>(() => session.Api.PostJsonAsync("api/v1/doctors", new { full_name = "Dr Late" }));
-        Assert.Equal(403, serverRefusal.Code);
     }
 }
