@@ -42,12 +42,11 @@ namespace ValnoroServer
 
         private static Laboratory Lab(HttpContext http) => Me(http).Member.Lab;
 
-        /// <summary>The branch named by X-Branch-Id; without the header every branch counts.</summary>
-        private static bool InBranch(HttpContext http, Order order) =>
-            !int.TryParse(http.Request.Headers["X-Branch-Id"], out var branchId) || order.BranchId == branchId;
-
         private static int BranchHeader(HttpContext http) =>
             int.TryParse(http.Request.Headers["X-Branch-Id"], out var branchId) ? branchId : 0;
+
+        /// <summary>The branch named by X-Branch-Id; without the header every branch counts.</summary>
+        private static bool InBranch(HttpContext http, Order order) => BranchHeader(http) is var b && (b == 0 || order.BranchId == b);
 
         public static WebApplication Build(string[] args, Store store)
         {
