@@ -393,9 +393,12 @@ ON CONFLICT(local_id) DO UPDATE SET
 
     public void UpsertDoctorFromServer(int serverId, string fullName, string status)
     {
-        // Server-only doctors live under a placeholder local id. For example, server id 15 becomes
-        // "srv-15".
-        UpsertDoctor($"srv-{serverId}", serverId, fullName, status);
+        // A row already holding this server id is kept, as for patients. Server-only doctors live
+        // under a placeholder local id. For example, server id 15 becomes "srv-15".
+        using var cmd = _connection.CreateCommand();
+        cmd.CommandText = "SELECT local_id FROM doctors WHERE server_id = $sid LIMIT 1";
+        cmd.Parameters.AddWithValue("$sid", serverId);
+        UpsertDoctor(cmd.ExecuteScalar() as string ?? $"srv-{serverId}", serverId, fullName, status);
     }
 
     public void LinkDoctorServerId(string localId, int serverId)

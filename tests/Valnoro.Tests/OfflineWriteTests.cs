@@ -34,6 +34,11 @@ public class OfflineWriteTests
         var onServer = await session.Api.GetJsonAsync("api/v1/patients?q=Bilal");
         Assert.Equal(linked.ServerId, Assert.Single(LabJson.Array(onServer, "patients")).GetProperty("id").GetInt32());
         Assert.True(session.Db.GetDoctorServerId(queuedDoctor.LocalDoctorId) > 0);
+
+        // The next pull brings the linked doctor back onto its own row.
+        await session.SyncNowAsync();
+        var doctorRow = Assert.Single(session.Db.ListDoctors("Hina"));
+        Assert.Equal((queuedDoctor.LocalDoctorId, session.Db.GetDoctorServerId(queuedDoctor.LocalDoctorId)), (doctorRow.LocalId, doctorRow.ServerId));
     }
 
     [Fact]
