@@ -99,6 +99,25 @@ public class LocalStoreTests
     }
 
     [Fact]
+    public void Clean_up_removes_week_old_database_archives_and_keeps_the_live_database()
+    {
+        var folder = TestEnvironment.LabFolder(TestEnvironment.NewLocalLabId());
+        Directory.CreateDirectory(folder);
+        var live = Path.Combine(folder, "local.db");
+        var archive = live + ".legacy-1";
+        foreach (var file in new[] { live, archive })
+        {
+            File.WriteAllText(file, "");
+            File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-8));
+        }
+
+        AppSession.RunLocalCleanup();
+
+        Assert.True(File.Exists(live));
+        Assert.False(File.Exists(archive));
+    }
+
+    [Fact]
     public void Vaults_round_trip_and_a_save_without_branch_keeps_the_saved_one()
     {
         var labId = TestEnvironment.NewLocalLabId();

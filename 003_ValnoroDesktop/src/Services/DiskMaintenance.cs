@@ -135,12 +135,12 @@ internal static class DiskMaintenance
             return 0;
 
         var n = 0;
-        // Files matching local.db.* in any subfolder of "labs" are removed once last written more
-        // than 7 days ago.
+        // Archives named local.db….legacy-{ticks} in any subfolder of "labs" are removed once last
+        // written more than 7 days ago. The live local.db never matches.
         var cutoff = DateTime.UtcNow.AddDays(-7);
         try
         {
-            foreach (var file in Directory.EnumerateFiles(labsDir, "local.db.*", SearchOption.AllDirectories))
+            foreach (var file in Directory.EnumerateFiles(labsDir, "local.db*.legacy-*", SearchOption.AllDirectories))
             {
                 try
                 {
