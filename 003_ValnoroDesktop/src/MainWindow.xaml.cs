@@ -253,6 +253,10 @@ public partial class MainWindow : Window
     public async Task RefreshWorkspaceAsync()
     {
         await AppSession.Current.SyncNowAsync();
+        // The profile may have been loaded only now, e.g. for a session reopened offline.
+        UserNameText.Text = AppSession.Current.UserName;
+        BuildNav();
+        SetActiveNav(_pages.FirstOrDefault(p => p.Value == PageHost.Content).Key ?? "dashboard");
         // The handler ignores a null selection, so session BranchId is not cleared if the new list
         // leaves the combo unselected.
         BranchCombo.ItemsSource = AppSession.Current.Db.ListActiveBranches();

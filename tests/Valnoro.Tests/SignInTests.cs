@@ -77,6 +77,9 @@ public class SignInTests
         Assert.Equal("(offline)", offline.UserName);
 
         await TestServer.StartAsync();
+        await offline.SyncNowAsync();
+        Assert.Equal(TestLab.AdminName, offline.UserName);
+        Assert.Contains("order.view", offline.Permissions);
         var online = await AppSession.TryResumeOfflineAsync(TestServer.Url);
         Assert.Equal(TestLab.AdminName, online!.UserName);
         Assert.Contains("order.view", online.Permissions);

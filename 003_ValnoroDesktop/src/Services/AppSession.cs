@@ -178,6 +178,7 @@ public sealed class AppSession : IDisposable
     public async Task SyncNowAsync(CancellationToken ct = default)
     {
         await TryRefreshTokenAsync(ct).ConfigureAwait(false);
+        await RefreshProfileAsync(ct).ConfigureAwait(false);
         var entitlement = await Api.FetchEntitlementAsync(ct).ConfigureAwait(false);
         DiskMaintenance.CleanupLabTempFiles();
         if (DiskMaintenance.IsCriticallyLowSpace())
@@ -260,7 +261,7 @@ public sealed class AppSession : IDisposable
         }
         catch
         {
-            // Stay usable offline; the token is refreshed on the next sync.
+            // Stay usable offline; the token and profile are refreshed on the next sync.
         }
 
         session.Sync = new SyncCoordinator(session.Api, session.Db);
