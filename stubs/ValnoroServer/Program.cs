@@ -222,17 +222,11 @@ namespace ValnoroServer
             report = t.ReportHtml == "" ? null : new { html = t.ReportHtml },
         };
 
-        /// <summary>The order as sync, push and the order list read it.</summary>
-        private static object OrderRowJson(Order o) => new
-        {
-            id = o.Id, order_number = o.Number, patient_id = o.Patient.Id, branch_id = o.BranchId, status = o.Status,
-            patient_name = o.Patient.FullName, patient_name_snapshot = o.Patient.FullName, ordered_at = o.OrderedAt.ToString("o"),
-        };
-
-        /// <summary>Every field that the order list, order detail and ready reports read.</summary>
+        /// <summary>Every field that sync, push, the order list, order detail and ready reports read.</summary>
         private static object OrderJson(Order o) => new
         {
             id = o.Id, order_number = o.Number, status = o.Status, ordered_at = o.OrderedAt.ToString("o"),
+            patient_id = o.Patient.Id, branch_id = o.BranchId, patient_name_snapshot = o.Patient.FullName,
             invoice_id = o.Invoice.Id, invoice_number = o.Invoice.Number,
             patient_name = o.Patient.FullName, mr_id = o.Patient.MrId, sex = o.Patient.Gender,
             age_days = o.Patient.AgeYears > 0 ? o.Patient.AgeYears * 365 : (int?)null,
@@ -291,7 +285,7 @@ namespace ValnoroServer
                 Page("patients", lab.Patients, PatientJson);
                 Page("catalog_tests", lab.Tests, TestJson);
                 Page("branches", lab.Branches, b => new { id = b.Id, code = b.Code, name = b.Name, status = b.Status });
-                Page("orders", lab.Orders, OrderRowJson);
+                Page("orders", lab.Orders, OrderJson);
                 Page("doctors", lab.Doctors, d => new { id = d.Id, full_name = d.FullName, status = d.Status });
                 return Ok(new { changes, cursors = next });
             });
@@ -340,7 +334,7 @@ namespace ValnoroServer
             if (Int(payload, "patient_id") < 1)
                 return (null, "The order's patient has not been uploaded yet.");
             var (order, error) = lab.PlaceOrder(Int(payload, "branch_id"), payload, Text(payload, "client_order_id"));
-            return order is null ? (null, error) : (new { order = OrderRowJson(order) }, "");
+            return order is null ? (null, error) : (new { order = OrderJson(order) }, "");
         }
 
         private static void MapRecords(RouteGroupBuilder api, RouteGroupBuilder write)

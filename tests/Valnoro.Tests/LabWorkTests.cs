@@ -67,6 +67,10 @@ public class LabWorkTests
         Assert.Contains("Invoice " + LabJson.Text(placed, "invoice_number"), detail);
         Assert.Contains("Total   " + LabFormat.Rupees(test.PricePaisa), detail);
         Assert.Contains("Doctor: Dr Walk-in", detail);
+
+        // OrdersView offline: the copy stored by the sync formats as the server's detail does.
+        await session.Sync.PullAsync();
+        Assert.Equal(detail, OrderDetailFormatter.Format(JsonDocument.Parse(Assert.Single(session.Db.ListSyncedOrders()).PayloadJson).RootElement));
     }
 
     [Fact]
