@@ -269,6 +269,7 @@ public partial class MainWindow : Window
 
     private async void SignOut_OnClick(object sender, RoutedEventArgs e)
     {
+        _licenseTimer?.Stop();
         await RunBusyAsync("Signing out…", async () =>
         {
             // Server logout errors are ignored, so local sign-out still happens when offline.

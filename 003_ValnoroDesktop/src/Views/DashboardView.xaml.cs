@@ -42,7 +42,8 @@ public partial class DashboardView : UserControl, IRefreshableView
     {
         var session = AppSession.Current;
         // Clearing first stops a repeated refresh from stacking tiles or keeping old rows and
-        // counts.
+        // counts. The tiles are cleared again right before they are added, so two overlapping
+        // refreshes leave one set.
         TilesPanel.Children.Clear();
         PendingList.ItemsSource = null;
         BillsList.ItemsSource = null;
@@ -61,6 +62,7 @@ public partial class DashboardView : UserControl, IRefreshableView
             try
             {
                 var day = await session.Api.GetJsonAsync("api/v1/finance/statement").ConfigureAwait(true);
+                TilesPanel.Children.Clear();
                 var sections = new List<(string Title, double Count)>();
 
                 if (day.ValueKind == JsonValueKind.Object && day.TryGetProperty("statement", out var statement)
@@ -119,6 +121,7 @@ public partial class DashboardView : UserControl, IRefreshableView
                 // counts from the local database.
                 var counts = session.Db.Counts();
                 DateText.Text = "Offline · cached data";
+                TilesPanel.Children.Clear();
                 AddTile("Patients", counts.Patients.ToString(), "In local database");
                 AddTile("Tests", counts.Tests.ToString(), "Catalog cached");
                 AddTile("Orders", counts.Orders.ToString(), "Synced orders");

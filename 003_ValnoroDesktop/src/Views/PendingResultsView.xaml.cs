@@ -47,9 +47,8 @@ public partial class PendingResultsView : UserControl, IRefreshableView
     private async Task LoadAsync(int keepOrderId = 0, int keepTestIndex = -1)
     {
         // A keepOrderId of 0 falls back to the current selection, and a keepTestIndex of -1
-        // reopens the first test.
+        // reopens the first test whose result can still be entered.
         var restoreId = keepOrderId > 0 ? keepOrderId : _selectedOrderId;
-        var restoreTest = keepTestIndex >= 0 ? keepTestIndex : 0;
         _orders.Clear();
         _rawOrders.Clear();
         // Clearing the editors drops any unsaved edits, so reopened tests show the HTML the server
@@ -82,7 +81,7 @@ public partial class PendingResultsView : UserControl, IRefreshableView
         // stays shown.
         if (restoreId > 0)
         {
-            BeginWizardForOrder(restoreId, restoreTest);
+            BeginWizardForOrder(restoreId, keepTestIndex);
             return;
         }
         if (_orders.Count == 0)
@@ -143,7 +142,7 @@ public partial class PendingResultsView : UserControl, IRefreshableView
         }
     }
 
-    private void BeginWizardForOrder(int orderId, int testIndex = 0)
+    private void BeginWizardForOrder(int orderId, int testIndex = -1)
     {
         // JsonElement is a struct, so a miss yields default with ValueKind Undefined rather than
         // null.
@@ -153,7 +152,9 @@ public partial class PendingResultsView : UserControl, IRefreshableView
         _selectedOrderId = orderId;
         _currentOrder = order;
         _currentItems = LabJson.Array(order, "items").ToList();
-        _testIndex = testIndex;
+        // Without an index the first test still open for entry is shown, or the first test.
+        _testIndex = testIndex >= 0 ? testIndex : Math.Max(0, _currentItems.FindIndex(i =>
+            LabJson.Text(i, "result_status") is "" or "draft" or "rejected"));
         ShowTestStep();
         ShowCurrentTestEditor();
         RefreshDraftPreview();
@@ -321,7 +322,8 @@ public partial class PendingResultsView : UserControl, IRefreshableView
 
     private async void Reprint_OnClick(object sender, RoutedEventArgs e)
     {
-        var order = _rawOrders.FirstOrDefault(o => LabJson.Int(o, "id") == _selectedOrderId);
+        // The current order stays set after "Save & done", when it has left the pending list.
+        var order = _currentOrder;
         if (order.ValueKind == JsonValueKind.Undefined) return;
         var invoiceId = LabJson.Int(order, "invoice_id");
         // An id below 1 is treated as no invoice.
