@@ -216,6 +216,8 @@ namespace ValnoroServer
             id = p.Id, mr_id = p.MrId, full_name = p.FullName, gender = p.Gender, date_of_birth = p.DateOfBirth, city = p.City,
         };
 
+        private static object DoctorJson(Doctor d) => new { id = d.Id, full_name = d.FullName, status = d.Status };
+
         private static object TestJson(LabTest t) => new
         {
             id = t.Id, code = t.Code, name = t.Name, category_name = t.Category, price_paisa = t.PricePaisa, status = t.Status,
@@ -286,7 +288,7 @@ namespace ValnoroServer
                 Page("catalog_tests", lab.Tests, TestJson);
                 Page("branches", lab.Branches, b => new { id = b.Id, code = b.Code, name = b.Name, status = b.Status });
                 Page("orders", lab.Orders, OrderJson);
-                Page("doctors", lab.Doctors, d => new { id = d.Id, full_name = d.FullName, status = d.Status });
+                Page("doctors", lab.Doctors, DoctorJson);
                 return Ok(new { changes, cursors = next });
             });
 
@@ -326,8 +328,7 @@ namespace ValnoroServer
             {
                 if (Text(payload, "full_name").Trim() == "")
                     return (null, "The doctor's name is required.");
-                var doctor = lab.RememberDoctor(Text(payload, "full_name"));
-                return (new { id = doctor.Id, full_name = doctor.FullName }, "");
+                return (DoctorJson(lab.RememberDoctor(Text(payload, "full_name"))), "");
             }
             if (type != "order.place")
                 return (null, $"Unknown change type {type}.");
@@ -355,15 +356,14 @@ namespace ValnoroServer
             api.MapGet("doctors", (HttpContext http) => Ok(new
             {
                 doctors = Lab(http).Doctors.Where(d => d.Status == "active").OrderBy(d => d.FullName)
-                    .Select(d => new { id = d.Id, full_name = d.FullName }),
+                    .Select(DoctorJson),
             }));
 
             write.MapPost("doctors", (HttpContext http, JsonElement body) =>
             {
                 if (Text(body, "full_name").Trim() == "")
                     return Fail(422, "The doctor's name is required.", new { errors = new { full_name = "Enter the doctor's name." } });
-                var doctor = Lab(http).RememberDoctor(Text(body, "full_name"));
-                return Ok(new { doctor = new { id = doctor.Id, full_name = doctor.FullName } });
+                return Ok(new { doctor = DoctorJson(Lab(http).RememberDoctor(Text(body, "full_name"))) });
             });
 
             api.MapGet("laboratory-tests", (HttpContext http) => Ok(new { tests = Lab(http).Tests.OrderBy(t => t.Name).Select(TestJson) }));
