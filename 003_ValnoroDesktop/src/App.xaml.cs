@@ -39,6 +39,10 @@ public partial class App : Application
                     {
                         // Ignore races/permissions — mutex check below is authoritative.
                     }
+                    finally
+                    {
+                        existing.Dispose();
+                    }
                 }
             }
             catch

@@ -14,6 +14,8 @@ public partial class LoginWindow : Window
     {
         InitializeComponent();
         EmailBox.Text = DesktopSettings.LoadLastEmail();
+        // A workspace choice belongs to the email that signed in, so editing it signs in afresh.
+        EmailBox.TextChanged += (_, _) => _selectionToken = null;
         // When an offline session resumes, this window closes before the user types anything.
         Loaded += async (_, _) => await TryOfflineResumeAsync();
     }
@@ -99,8 +101,8 @@ public partial class LoginWindow : Window
             var result = await _api.LoginAsync(EmailBox.Text.Trim(), PasswordBox.Password);
             if (result.SelectionRequired)
             {
-                // The token is never cleared here. While the panel is visible, every later click
-                // takes the selection path above.
+                // While the panel is visible, every later click takes the selection path above,
+                // until a failed click or an edited email clears the token.
                 _selectionToken = result.SelectionToken;
                 var labs = result.Memberships
                     .Where(m => m.MembershipType == "laboratory" &&
@@ -125,6 +127,8 @@ public partial class LoginWindow : Window
         catch (Exception ex)
         {
             var message = ex is ApiException api ? api.DisplayMessage : ex.Message;
+            // An expired or used selection token is not retried; the next click signs in again.
+            _selectionToken = null;
             ErrorText.Text = message;
             ErrorPanel.Visibility = Visibility.Visible;
             StatusText.Text = "";

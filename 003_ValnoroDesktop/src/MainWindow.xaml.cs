@@ -39,10 +39,12 @@ public partial class MainWindow : Window
                 "Valnoro",
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
-            Close();
+            // The login window is shown before this one closes, so a window stays open and the
+            // app does not shut down.
             var login = new LoginWindow();
             Application.Current.MainWindow = login;
             login.Show();
+            Close();
         }
     }
 

@@ -67,6 +67,7 @@ public class LabWorkTests
         Assert.Contains("Invoice " + LabJson.Text(placed, "invoice_number"), detail);
         Assert.Contains("Total   " + LabFormat.Rupees(test.PricePaisa), detail);
         Assert.Contains("Doctor: Dr Walk-in", detail);
+        Assert.Equal("No order detail.", OrderDetailFormatter.Format(JsonDocument.Parse("null").RootElement));
 
         // OrdersView offline: the copy stored by the sync formats as the server's detail does.
         await session.Sync.PullAsync();
@@ -121,6 +122,8 @@ public class LabWorkTests
         var preview = DocumentService.CompileReport(ready, pack, verifyUrl);
         Assert.Contains("<img class='report-qr' src='data:image/png;base64,", preview);
         Assert.Contains("TSH 2.1 mIU/L", preview);
+        // A pack with no laboratory entry still compiles.
+        Assert.Contains("TSH 2.1 mIU/L", DocumentService.CompileReport(ready, JsonDocument.Parse("{}").RootElement, verifyUrl));
 
         await DocumentService.SavePdfAsync(session.Api, DocumentService.ReportPdfRelativePath(ready), fileName);
         var pdf = File.ReadAllBytes(Path.Combine(Path.GetTempPath(), fileName));

@@ -16,6 +16,9 @@ public class OfflineWriteTests
         Assert.StartsWith("MR-", patient.MrId);
         var doctor = await OfflineWriteService.RememberDoctorPreferOnlineAsync("Dr Saleem Akhtar");
         Assert.True(doctor.ServerDoctorId > 0);
+        // A cancelled write is not queued to happen later.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => OfflineWriteService.RememberDoctorPreferOnlineAsync("Dr Cancelled", new CancellationToken(true)));
+        Assert.Equal(0, session.Db.PendingOutboxCount());
 
         await TestServer.StopAsync();
         var queuedPatient = await TestLab.AddPatientAsync("Bilal Ahmed");

@@ -17,6 +17,7 @@ public partial class HtmlVisualEditorControl : UserControl
     private bool _ready;
     private string _lastHtml = "";
     private string? _tempPath;
+    private bool _reloadOnShow;
 
     public HtmlVisualEditorControl()
     {
@@ -37,8 +38,20 @@ public partial class HtmlVisualEditorControl : UserControl
 
         Unloaded += (_, _) =>
         {
+            // An edit made since the last poll is kept in _lastHtml before polling stops.
+            PollHtmlChanged();
             _changeTimer.Stop();
             _ready = false;
+            _reloadOnShow = true;
+        };
+
+        // Shown again with no new LoadHtml, e.g. back from another tab: the last HTML is loaded
+        // again, and LoadCompleted restarts polling and commands.
+        Loaded += (_, _) =>
+        {
+            if (!_reloadOnShow) return;
+            _reloadOnShow = false;
+            LoadHtml(_lastHtml);
         };
     }
 

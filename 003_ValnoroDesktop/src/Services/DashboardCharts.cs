@@ -102,7 +102,8 @@ public static class DashboardCharts
         {
             var ratio = bars[i].Value / max;
             // The tallest bar is h − 40 high. Bars sit on y = h − 24, and labels start at h − 20.
-            var barH = ratio * (h - 40);
+            // A negative value, which has no height to draw, gives an empty bar.
+            var barH = Math.Max(0, ratio) * (h - 40);
             var rect = new Rectangle
             {
                 Width = barW,
@@ -136,7 +137,8 @@ public static class DashboardCharts
     private static Geometry Sector(double cx, double cy, double radius, double startDegrees, double sweepDegrees)
     {
         var start = DegreesToPoint(cx, cy, radius, startDegrees);
-        var end = DegreesToPoint(cx, cy, radius, startDegrees + sweepDegrees);
+        // A full 360° sweep would end where it starts and draw no arc, so it stops just short.
+        var end = DegreesToPoint(cx, cy, radius, startDegrees + Math.Min(sweepDegrees, 359.99));
         var large = sweepDegrees > 180;
         var figure = new PathFigure
         {

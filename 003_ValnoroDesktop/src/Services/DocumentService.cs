@@ -20,8 +20,8 @@ public static class DocumentService
     public static async Task SavePdfAsync(ValnoroApiClient api, string relativePath, string fileName)
     {
         // The download is checked before the dialog opens, so an error body or a non-PDF throws
-        // and the user is never asked for a path.
-        var bytes = await DownloadPdfBytesAsync(api, relativePath).ConfigureAwait(false);
+        // and the user is never asked for a path. The dialog then opens on the UI thread.
+        var bytes = await DownloadPdfBytesAsync(api, relativePath).ConfigureAwait(true);
         var dialog = new SaveFileDialog { FileName = fileName, Filter = "PDF (*.pdf)|*.pdf" };
         if (dialog.ShowDialog() != true) return;
         await File.WriteAllBytesAsync(dialog.FileName, bytes).ConfigureAwait(false);

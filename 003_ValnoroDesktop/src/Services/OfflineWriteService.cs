@@ -125,7 +125,7 @@ public static class OfflineWriteService
                 MrId: mr,
                 FullName: fullName);
         }
-        catch (Exception ex) when (IsOfflineException(ex))
+        catch (Exception ex) when (IsOfflineException(ex) && !ct.IsCancellationRequested)
         {
             // Only network-type failures fall back to the queue, and others propagate. The body is
             // re-serialized, so it must use the snake_case names RegisterPatient reads.
@@ -191,7 +191,7 @@ public static class OfflineWriteService
             // reply had no id.
             return new DoctorRegisterLocalResult($"srv-{serverId}", serverId, fullName);
         }
-        catch (Exception ex) when (IsOfflineException(ex))
+        catch (Exception ex) when (IsOfflineException(ex) && !ct.IsCancellationRequested)
         {
             return RememberDoctor(name);
         }
@@ -257,7 +257,7 @@ public static class OfflineWriteService
 
         var bodyJson = JsonSerializer.Serialize(body);
         // The same JSON body is stored with the local order and queued in the outbox.
-        db.EnqueueLocalOrder(localOrderId, orderNumber, patientLocalId ?? $"srv-{patientServerId}",
+        db.EnqueueLocalOrder(localOrderId, orderNumber, string.IsNullOrEmpty(patientLocalId) ? $"srv-{patientServerId}" : patientLocalId,
             branchId, "pending_sync", bodyJson);
         db.EnqueueOutbox(idem, "order.place", bodyJson);
 
@@ -285,8 +285,8 @@ public static class OfflineWriteService
     private static bool IsOfflineException(Exception ex)
     {
         // Walks the inner-exception chain, so wrapped transport errors count.
-        // TaskCanceledException covers timeouts and also a cancelled ct, which therefore triggers
-        // the offline fallback.
+        // TaskCanceledException covers timeouts and also a cancelled ct; the callers leave a
+        // cancelled ct out of the offline fallback.
         for (var e = ex; e != null; e = e.InnerException)
         {
             if (e is HttpRequestException or TaskCanceledException)

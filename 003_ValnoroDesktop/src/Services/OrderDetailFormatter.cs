@@ -9,7 +9,7 @@ public static class OrderDetailFormatter
     public static string Format(JsonElement data)
     {
         // Accepts either a reply wrapped in "order" or a bare order object.
-        var order = data.TryGetProperty("order", out var o) ? o : data;
+        var order = data.ValueKind == JsonValueKind.Object && data.TryGetProperty("order", out var o) ? o : data;
         if (order.ValueKind != JsonValueKind.Object)
         {
             return "No order detail.";

@@ -67,7 +67,7 @@ public static class ReportHtmlCompiler
         var lab = pack.TryGetProperty("laboratory", out var l) ? l : default;
         var branding = pack.TryGetProperty("branding", out var br) ? br : default;
         var address = LabJson.Text(lab, "address");
-        if (address == "" && lab.TryGetProperty("city", out var cityEl))
+        if (address == "" && lab.ValueKind == JsonValueKind.Object && lab.TryGetProperty("city", out var cityEl))
             address = cityEl.GetString() ?? "";
 
         var head = new StringBuilder();
@@ -151,7 +151,7 @@ public static class ReportHtmlCompiler
     {
         var address = LabJson.Text(lab, "address");
         // city is read with GetString, so it must be a string or null; a number there throws.
-        if (address == "" && lab.TryGetProperty("city", out var cityEl))
+        if (address == "" && lab.ValueKind == JsonValueKind.Object && lab.TryGetProperty("city", out var cityEl))
             address = cityEl.GetString() ?? "";
 
         var si = new StringBuilder();
@@ -206,7 +206,7 @@ public static class ReportHtmlCompiler
             si.Append("<img class='report-logo' src='").Append(Escape(logoUrl)).Append("' alt=''/>");
         si.Append("<div class='report-letterhead__text'><h1>").Append(Escape(LabJson.Text(lab, "name"))).Append("</h1>");
         var address = LabJson.Text(lab, "address");
-        if (address == "" && lab.TryGetProperty("city", out var cityEl))
+        if (address == "" && lab.ValueKind == JsonValueKind.Object && lab.TryGetProperty("city", out var cityEl))
             address = cityEl.GetString() ?? "";
         if (address != "")
             si.Append("<p class='report-contact'>").Append(Escape(address)).Append("</p>");

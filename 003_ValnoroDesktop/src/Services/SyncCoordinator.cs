@@ -318,7 +318,8 @@ public sealed class SyncCoordinator
         try
         {
             // The local id comes from the queued payload, not from the server result.
-            var payload = JsonDocument.Parse(outboxRow.PayloadJson).RootElement;
+            using var payloadDoc = JsonDocument.Parse(outboxRow.PayloadJson);
+            var payload = payloadDoc.RootElement;
             if (payload.TryGetProperty("local_patient_id", out var localId))
             {
                 var localPatientId = localId.GetString();
@@ -345,7 +346,8 @@ public sealed class SyncCoordinator
 
         try
         {
-            var payload = JsonDocument.Parse(outboxRow.PayloadJson).RootElement;
+            using var payloadDoc = JsonDocument.Parse(outboxRow.PayloadJson);
+            var payload = payloadDoc.RootElement;
             if (payload.TryGetProperty("local_doctor_id", out var localId))
             {
                 var localDoctorId = localId.GetString();

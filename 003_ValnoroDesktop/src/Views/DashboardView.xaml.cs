@@ -56,6 +56,7 @@ public partial class DashboardView : UserControl, IRefreshableView
         var cash = 0d;
         var owed = 0d;
         var spent = 0d;
+        var fallbackBars = false;
 
         if (session.HasPermission("finance.report.view"))
         {
@@ -106,9 +107,11 @@ public partial class DashboardView : UserControl, IRefreshableView
                     }
                 }
 
-                // These fallback bars are used when the statement yields no sections.
+                // These fallback bars are used when the statement yields no sections. Their counts
+                // are loaded below, where the bars are drawn again.
                 if (sections.Count == 0)
                 {
+                    fallbackBars = true;
                     sections.Add(("Pending", _pendingCount));
                     sections.Add(("Open bills", _openBillCount));
                 }
@@ -186,6 +189,9 @@ public partial class DashboardView : UserControl, IRefreshableView
                 BillsList.ItemsSource = new[] { new { Label = "Could not load invoices.", Value = "" } };
             }
         }
+
+        if (fallbackBars)
+            DashboardCharts.DrawBars(WorkChart, new List<(string Title, double Count)> { ("Pending", _pendingCount), ("Open bills", _openBillCount) });
     }
 
     private void AddTile(string title, string value, string note)

@@ -73,6 +73,8 @@ public partial class OrdersView : UserControl, IRefreshableView
         try
         {
             var root = await AppSession.Current.Api.GetJsonAsync($"api/v1/orders/{row.Id}");
+            // Another order was picked while this one loaded; its own detail and invoice follow.
+            if (OrdersGrid.SelectedItem != row) return;
             DetailBox.Text = OrderDetailFormatter.Format(root);
             // Only an invoice given as a JSON object sets the id; a null or absent invoice keeps
             // 0.
@@ -85,6 +87,7 @@ public partial class OrdersView : UserControl, IRefreshableView
         }
         catch
         {
+            if (OrdersGrid.SelectedItem != row) return;
             // Offline detail is matched by server id within the same 100 stored orders. The
             // invoice id stays 0, so receipts cannot print offline.
             var local = AppSession.Current.Db.ListSyncedOrders(100).FirstOrDefault(o => o.ServerId == row.Id);
@@ -94,8 +97,16 @@ public partial class OrdersView : UserControl, IRefreshableView
                 return;
             }
 
-            using var doc = JsonDocument.Parse(local.PayloadJson);
-            DetailBox.Text = OrderDetailFormatter.Format(doc.RootElement);
+            try
+            {
+                using var doc = JsonDocument.Parse(local.PayloadJson);
+                DetailBox.Text = OrderDetailFormatter.Format(doc.RootElement);
+            }
+            catch (JsonException)
+            {
+                // A stored payload that is not valid JSON shows as no cached detail.
+                DetailBox.Text = "Offline — order detail not cached. Sync when online.";
+            }
         }
     }
 

@@ -10,6 +10,7 @@ public partial class PatientsView : UserControl, IRefreshableView
 {
     private readonly ObservableCollection<Row> _rows = new();
     private DispatcherTimer? _searchTimer;
+    private int _searchNumber;
 
     public PatientsView()
     {
@@ -45,15 +46,19 @@ public partial class PatientsView : UserControl, IRefreshableView
 
     private async Task SearchAsync(string query)
     {
+        // A search that a newer one overtook while it waited adds nothing.
+        var number = ++_searchNumber;
         _rows.Clear();
         try
         {
             var root = await AppSession.Current.Api.GetJsonAsync($"api/v1/patients?q={Uri.EscapeDataString(query)}");
+            if (number != _searchNumber) return;
             foreach (var d in LabJson.Array(root, "patients"))
                 _rows.Add(new Row(LabJson.Text(d, "mr_id"), LabJson.Text(d, "full_name"), LabJson.Text(d, "gender"), LabJson.Text(d, "city")));
         }
         catch
         {
+            if (number != _searchNumber) return;
             // The same query is searched in the local database when the server call fails.
             var rows = AppSession.Current.Db.SearchPatients(query);
             foreach (var p in rows)

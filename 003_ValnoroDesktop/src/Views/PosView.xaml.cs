@@ -104,6 +104,7 @@ public partial class PosView : UserControl, IRefreshableView
     private readonly List<DoctorPick> _allDoctors = new();
     private bool _updatingCash;
     private DispatcherTimer? _patientSearchTimer;
+    private int _patientSearchNumber;
     private DispatcherTimer? _doctorSearchTimer;
     private DispatcherTimer? _testFilterTimer;
     private int _lastPayablePaisa;
@@ -383,6 +384,7 @@ public partial class PosView : UserControl, IRefreshableView
         {
             _selectedPatient = null;
             PatientCombo.SelectedItem = null;
+            UpdatePatientHint();
         }
 
         QueuePatientSearch();
@@ -420,10 +422,13 @@ public partial class PosView : UserControl, IRefreshableView
             return;
         }
 
+        // A search that a newer one overtook while it waited adds nothing.
+        var number = ++_patientSearchNumber;
         _patients.Clear();
         try
         {
             var root = await AppSession.Current.Api.GetJsonAsync("api/v1/patients?q=" + Uri.EscapeDataString(query));
+            if (number != _patientSearchNumber) return;
             foreach (var p in LabJson.Array(root, "patients"))
             {
                 _patients.Add(new PatientPick(
@@ -434,6 +439,7 @@ public partial class PosView : UserControl, IRefreshableView
         }
         catch
         {
+            if (number != _patientSearchNumber) return;
             foreach (var p in AppSession.Current.Db.SearchPatients(query))
             {
                 var label = $"{p.MrId} — {p.FullName}";

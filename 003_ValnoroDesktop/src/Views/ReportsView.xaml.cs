@@ -84,6 +84,8 @@ public partial class ReportsView : UserControl, IRefreshableView
         if (order.ValueKind == JsonValueKind.Undefined) return;
         // Resumes on the UI thread, since the fields and Preview are touched afterwards.
         var verifyUrl = await ResolveVerifyUrlAsync(row).ConfigureAwait(true);
+        // Another row was picked while the link loaded; its own preview follows.
+        if (SelectedRow() != row) return;
         _previewHtml = DocumentService.CompileReport(order, _pack, verifyUrl);
         var caption = $"{LabJson.Text(order, "invoice_number")} — {LabJson.Text(order, "patient_name")}";
         Preview.LoadHtml(_previewHtml, caption);

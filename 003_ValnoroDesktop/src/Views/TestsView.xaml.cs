@@ -129,11 +129,11 @@ public partial class TestsView : UserControl, IRefreshableView
             return;
         }
 
-        // The value is rounded to whole paisa, midpoints away from zero: 12.345 gives 1234.5,
-        // which becomes 1235.
-        var paisa = (int)Math.Round(rs * 100m, MidpointRounding.AwayFromZero);
         try
         {
+            // The value is rounded to whole paisa, midpoints away from zero: 12.345 gives 1234.5,
+            // which becomes 1235. A price too large for whole paisa is refused below.
+            var paisa = (int)Math.Round(rs * 100m, MidpointRounding.AwayFromZero);
             await AppSession.Current.Api.PostJsonAsync(
                 "api/v1/laboratory-tests/" + row.Id + "/price",
                 new { price_paisa = paisa });
