@@ -43,7 +43,7 @@ public sealed class LocalDatabase : IDisposable
             // The old file is archived and a new file name is made active, then opened with the
             // same password. Migrate creates the tables empty, so the new database holds none of
             // the old file's rows. A second failure propagates to the caller.
-            LocalDatabaseFiles.TryArchiveIncompatibleDatabase(Path.Combine(folder, "local.db"));
+            LocalDatabaseFiles.TryArchiveIncompatibleDatabase(dbPath);
             var freshPath = LocalDatabaseFiles.CreateFreshPath(folder);
             LocalDatabaseFiles.SetActivePath(folder, Path.GetFileName(freshPath));
             return OpenConnection(freshPath, password, laboratoryId);
