@@ -43,9 +43,10 @@ public static class ApiBaseUrl
         if (path.Equals("/s", StringComparison.OrdinalIgnoreCase)
             || path.Equals("/labs", StringComparison.OrdinalIgnoreCase))
             path = "";
-        // Common mistake: pasting portal URL …/api/public/s or …/pub/api/public/s
-        if (path.EndsWith("/public/s", StringComparison.OrdinalIgnoreCase))
-            path = path[..^2];
+        // Common mistake: pasting portal URL …/api/public/s or …/pub/api/public/s; the whole
+        // /api/public/s is dropped, leaving "" or "/pub".
+        if (path.EndsWith("/api/public/s", StringComparison.OrdinalIgnoreCase))
+            path = path[..^"/api/public/s".Length];
         // Keeps scheme, host and any non-default port; query, fragment and user info are dropped.
         var origin = u.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped);
         var combined = path == "" ? origin.TrimEnd('/') : (origin + path).TrimEnd('/');

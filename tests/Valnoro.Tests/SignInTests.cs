@@ -29,6 +29,10 @@ public class SignInTests
         var refused = await Assert.ThrowsAsync<ApiException>(() => api.RegisterLaboratoryAsync(request));
         Assert.Equal(422, refused.Code);
         Assert.Equal("Password must be at least 8 characters.", refused.Details);
+
+        // A server address pasted with the portal's /api/public/s path reaches the same API.
+        using var pasted = new ValnoroApiClient(TestServer.Url + "/api/public/s");
+        Assert.Contains(await pasted.FetchPublicPlansAsync(), p => p.Code == "clinic");
     }
 
     [Fact]
