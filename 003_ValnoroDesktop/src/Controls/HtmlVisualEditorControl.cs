@@ -11,7 +11,7 @@ public partial class HtmlVisualEditorControl : UserControl
 {
     /// <summary>
     /// Edits are detected by polling: every 400 ms the body HTML is compared with _lastHtml, which
-    /// also holds the last loaded input.
+    /// also holds the last loaded body as the browser returns it.
     /// </summary>
     private readonly DispatcherTimer _changeTimer;
     private bool _ready;
@@ -31,6 +31,8 @@ public partial class HtmlVisualEditorControl : UserControl
         EditorBrowser.LoadCompleted += (_, _) =>
         {
             _ready = true;
+            // The loaded body, in the browser's form, is the baseline, so loading is no edit.
+            _lastHtml = GetHtml();
             SetDesignMode(ToolbarPanel.IsEnabled);
             _changeTimer.Start();
             PollHtmlChanged();
@@ -80,12 +82,13 @@ public partial class HtmlVisualEditorControl : UserControl
         if (incoming == _lastHtml && _ready)
             return;
 
-        // An empty body gets one empty paragraph, but _lastHtml still keeps the raw input.
+        // An empty body gets one empty paragraph. _lastHtml keeps the raw input until the body is
+        // in place, then the body as the browser returns it.
         var inner = string.IsNullOrWhiteSpace(incoming) ? "<p><br/></p>" : incoming;
 
         if (_ready && TrySetBodyHtml(inner))
         {
-            _lastHtml = incoming;
+            _lastHtml = GetHtml();
             SetDesignMode(ToolbarPanel.IsEnabled);
             return;
         }

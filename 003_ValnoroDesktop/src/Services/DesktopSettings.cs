@@ -28,7 +28,7 @@ public static class DesktopSettings
         {
             if (!File.Exists(SettingsPath()))
                 return ValnoroApiClient.DefaultBaseUrl();
-            var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath()));
+            using var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath()));
             var raw = doc.RootElement.TryGetProperty("api_base", out var v)
                 ? v.GetString() ?? ValnoroApiClient.DefaultBaseUrl()
                 : ValnoroApiClient.DefaultBaseUrl();
@@ -67,7 +67,7 @@ public static class DesktopSettings
         {
             if (!File.Exists(SettingsPath()))
                 return "";
-            var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath()));
+            using var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath()));
             return doc.RootElement.TryGetProperty("last_email", out var v) ? v.GetString() ?? "" : "";
         }
         catch
@@ -96,7 +96,7 @@ public static class DesktopSettings
         {
             if (!File.Exists(SettingsPath()))
                 return 0;
-            var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath()));
+            using var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath()));
             // A missing or unreadable value gives 0, which TryResumeOfflineAsync treats as no
             // cached lab.
             return doc.RootElement.TryGetProperty("last_lab_id", out var v) ? v.GetInt32() : 0;

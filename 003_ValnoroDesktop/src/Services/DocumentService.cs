@@ -142,8 +142,9 @@ public static class DocumentService
     public static string HtmlFromEditor(string text)
     {
         var t = text.Trim();
-        // Any '<' marks the text as HTML already. It is returned as is, with no encoding.
-        if (t.Contains('<', StringComparison.Ordinal))
+        // A '<' that opens a tag ("<p", "</", "<!") marks the text as HTML already. It is returned
+        // as is, with no encoding. A comparison such as "< 70" or "<70" stays plain text.
+        if (System.Text.RegularExpressions.Regex.IsMatch(t, "<[A-Za-z/!]"))
             return t;
         // "a & b\nc" becomes "<p>a &amp; b<br/>c</p>". With "\r\n", the "\r" stays before each
         // <br/>.

@@ -376,7 +376,8 @@ public sealed class SyncCoordinator
 
         try
         {
-            var payload = JsonDocument.Parse(outboxRow.PayloadJson).RootElement;
+            using var payloadDoc = JsonDocument.Parse(outboxRow.PayloadJson);
+            var payload = payloadDoc.RootElement;
             if (!payload.TryGetProperty("client_order_id", out var localOrderId))
                 return;
 

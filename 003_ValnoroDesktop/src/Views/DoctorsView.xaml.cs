@@ -24,8 +24,8 @@ public partial class DoctorsView : UserControl, IRefreshableView
 
     private async Task LoadAsync()
     {
-        // Clearing before the try means the offline fallback never appends to a partly filled
-        // server list.
+        // The list is cleared before the try, and again in the fallback, so cached doctors never
+        // follow a partly filled server list.
         _rows.Clear();
         try
         {
@@ -46,6 +46,7 @@ public partial class DoctorsView : UserControl, IRefreshableView
         catch
         {
             // Cached doctors when offline.
+            _rows.Clear();
             foreach (var d in AppSession.Current.Db.ListDoctors(""))
             {
                 _rows.Add(new Row(d.FullName));

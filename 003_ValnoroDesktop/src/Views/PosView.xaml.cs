@@ -299,9 +299,10 @@ public partial class PosView : UserControl, IRefreshableView
         {
             _selectedDoctor = null;
             DoctorCombo.SelectedItem = null;
-            UpdateDoctorHint();
         }
 
+        // A dropped pick, or a typed name with no pick, shows in the hint at once.
+        UpdateDoctorHint();
         QueueDoctorFilter();
     }
 
