@@ -56,6 +56,7 @@ public partial class DashboardView : UserControl, IRefreshableView
         var cash = 0d;
         var owed = 0d;
         var spent = 0d;
+        var sections = new List<(string Title, double Count)>();
         var fallbackBars = false;
 
         if (session.HasPermission("finance.report.view"))
@@ -64,7 +65,6 @@ public partial class DashboardView : UserControl, IRefreshableView
             {
                 var day = await session.Api.GetJsonAsync("api/v1/finance/statement").ConfigureAwait(true);
                 TilesPanel.Children.Clear();
-                var sections = new List<(string Title, double Count)>();
 
                 if (day.ValueKind == JsonValueKind.Object && day.TryGetProperty("statement", out var statement)
                     && statement.ValueKind == JsonValueKind.Object)
@@ -107,16 +107,11 @@ public partial class DashboardView : UserControl, IRefreshableView
                     }
                 }
 
-                // These fallback bars are used when the statement yields no sections. Their counts
-                // are loaded below, where the bars are drawn again.
-                if (sections.Count == 0)
-                {
-                    fallbackBars = true;
-                    sections.Add(("Pending", _pendingCount));
-                    sections.Add(("Open bills", _openBillCount));
-                }
-
-                DashboardCharts.DrawBars(WorkChart, sections);
+                // Fallback bars are used when the statement yields no sections. They are drawn at
+                // the end, once the pending and open-bill counts are loaded.
+                fallbackBars = sections.Count == 0;
+                if (!fallbackBars)
+                    DashboardCharts.DrawBars(WorkChart, sections);
             }
             catch
             {
@@ -191,7 +186,11 @@ public partial class DashboardView : UserControl, IRefreshableView
         }
 
         if (fallbackBars)
-            DashboardCharts.DrawBars(WorkChart, new List<(string Title, double Count)> { ("Pending", _pendingCount), ("Open bills", _openBillCount) });
+        {
+            sections.Add(("Pending", _pendingCount));
+            sections.Add(("Open bills", _openBillCount));
+            DashboardCharts.DrawBars(WorkChart, sections);
+        }
     }
 
     private void AddTile(string title, string value, string note)
