@@ -38,7 +38,7 @@ public sealed class LocalDatabase : IDisposable
         {
             return OpenConnection(dbPath, password, laboratoryId);
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 26)
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB)
         {
             // The old file is archived and a new file name is made active, then opened with the
             // same password. Migrate creates the tables empty, so the new database holds none of

@@ -183,7 +183,7 @@ internal static class DiskMaintenance
                 e.Message.Contains("database or disk is full", StringComparison.OrdinalIgnoreCase))
                 return true;
 
-            if (e is SqliteException { SqliteErrorCode: 13 })
+            if (e is SqliteException { SqliteErrorCode: SQLitePCL.raw.SQLITE_FULL })
                 return true;
         }
 
