@@ -233,13 +233,13 @@ public partial class MainWindow : Window
     {
         if (BranchCombo.SelectedItem is BranchRow row)
         {
-            // If a vault entry exists for this lab, it is re-saved with its first stored value and
+            // If a vault entry exists for this lab, it is re-saved with its refresh token and
             // the new branch id, so the branch is kept for next time.
             AppSession.Current.BranchId = row.Id;
             var saved = SessionVault.Load(AppSession.Current.LaboratoryId);
             if (saved != null)
             {
-                SessionVault.Save(AppSession.Current.LaboratoryId, saved.Value.Item1, row.Id);
+                SessionVault.Save(AppSession.Current.LaboratoryId, saved.Value.RefreshToken, row.Id);
             }
         }
     }

@@ -104,7 +104,7 @@ public partial class HtmlVisualEditorControl : UserControl
         }
         catch
         {
-            // Yalnızca ilk NavigateToString başarısız olursa geçici dosyaya düş.
+            // Only when NavigateToString fails does the editor fall back to a temp file.
         }
 
         try
