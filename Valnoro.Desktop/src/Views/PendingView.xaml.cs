@@ -18,8 +18,8 @@ public partial class PendingView : UserControl, IRefreshableView
     {
         // Cleared before fetching, so a failed request leaves the grid empty.
         _rows.Clear();
-        var j = await AppSession.Current.Api.GetJsonAsync("api/v1/orders?pending=1");
-        foreach (var o in LabJson.Array(j, "orders"))
+        var data = await AppSession.Current.Api.GetJsonAsync("api/v1/orders?pending=1");
+        foreach (var o in LabJson.Array(data, "orders"))
         {
             _rows.Add(new Row(LabJson.Text(o, "order_number"), LabJson.PatientName(o), LabJson.Text(o, "status")));
         }

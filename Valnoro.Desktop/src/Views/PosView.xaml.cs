@@ -572,7 +572,7 @@ public partial class PosView : UserControl, IRefreshableView
 
         try
         {
-            var reg = await OfflineWriteService.RememberDoctorPreferOnlineAsync(dlg.Value!);
+            var reg = await OfflineWriteService.RememberDoctorPreferOnlineAsync(dlg.Value);
             var pick = new DoctorPick(reg.ServerDoctorId ?? 0, reg.LocalDoctorId, reg.FullName);
             // Doctors are kept unique by LocalId and sorted by name.
             if (_allDoctors.All(d => d.LocalId != pick.LocalId))

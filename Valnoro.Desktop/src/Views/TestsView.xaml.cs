@@ -29,7 +29,7 @@ public partial class TestsView : UserControl, IRefreshableView
             Category = category;
             // Paisa is shown as rupees in invariant form: 12550 becomes "125.5", and 10000 becomes
             // "100".
-            _priceRs = (pricePaisa / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+            _priceRs = (pricePaisa / 100m).ToString("0.##", CultureInfo.InvariantCulture);
             TemplateHtml = templateHtml;
         }
 
@@ -122,7 +122,7 @@ public partial class TestsView : UserControl, IRefreshableView
 
         // Commas are stripped and the text is parsed invariantly first ("1,250.50" gives 1250.50);
         // the current-culture parse is the fallback.
-        if (!decimal.TryParse(row.PriceRs.Replace(",", ""), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var rs)
+        if (!decimal.TryParse(row.PriceRs.Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var rs)
             && !decimal.TryParse(row.PriceRs, out rs))
         {
             MessageBox.Show("Enter a valid price in rupees.", "Tests", MessageBoxButton.OK, MessageBoxImage.Warning);
