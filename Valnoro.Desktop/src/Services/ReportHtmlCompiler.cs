@@ -154,39 +154,39 @@ public static class ReportHtmlCompiler
         if (address == "" && lab.ValueKind == JsonValueKind.Object && lab.TryGetProperty("city", out var cityEl))
             address = cityEl.GetString() ?? "";
 
-        var si = new StringBuilder();
-        si.Append("<header class='report-letterhead'><div class='report-letterhead__brand'>");
+        var sb = new StringBuilder();
+        sb.Append("<header class='report-letterhead'><div class='report-letterhead__brand'>");
         var logoUrl = LabJson.Text(branding, "logo_url");
         if (logoUrl is { Length: > 0 })
-            si.Append("<img class='report-logo' src='").Append(Escape(logoUrl)).Append("' alt=''/>");
-        si.Append("<div class='report-letterhead__text'><h1>").Append(Escape(LabJson.Text(lab, "name"))).Append("</h1>");
+            sb.Append("<img class='report-logo' src='").Append(Escape(logoUrl)).Append("' alt=''/>");
+        sb.Append("<div class='report-letterhead__text'><h1>").Append(Escape(LabJson.Text(lab, "name"))).Append("</h1>");
         if (address != "")
-            si.Append("<p class='report-contact'>").Append(Escape(address)).Append("</p>");
+            sb.Append("<p class='report-contact'>").Append(Escape(address)).Append("</p>");
         if (LabJson.Text(lab, "phone") != "")
-            si.Append("<p class='report-contact'>").Append(Escape(LabJson.Text(lab, "phone"))).Append("</p>");
-        si.Append("</div></div>");
+            sb.Append("<p class='report-contact'>").Append(Escape(LabJson.Text(lab, "phone"))).Append("</p>");
+        sb.Append("</div></div>");
 
         var qr = QrImg(verifyUrl);
         if (qr != "")
-            si.Append("<div class='report-letterhead__qr'>").Append(qr).Append("</div>");
-        si.Append("</header><hr class='report-rule'/>");
-        return si.ToString();
+            sb.Append("<div class='report-letterhead__qr'>").Append(qr).Append("</div>");
+        sb.Append("</header><hr class='report-rule'/>");
+        return sb.ToString();
     }
 
     /// <summary>Fixed bottom footer on every printed page (HTML/CSS running element).</summary>
     private static string SheetFooter(string footerHtml, string? verifyUrl, string footnote)
     {
-        var si = new StringBuilder();
-        si.Append("<footer class='report-sheet-footer'><div class='report-sheet-footer__inner'>");
+        var sb = new StringBuilder();
+        sb.Append("<footer class='report-sheet-footer'><div class='report-sheet-footer__inner'>");
         if (footerHtml != "")
-            si.Append("<div class='report-footer'>").Append(footerHtml).Append("</div>");
+            sb.Append("<div class='report-footer'>").Append(footerHtml).Append("</div>");
         if (footnote != "")
-            si.Append("<p class='foot'>").Append(Escape(footnote)).Append("</p>");
+            sb.Append("<p class='foot'>").Append(Escape(footnote)).Append("</p>");
         var qr = QrImg(verifyUrl);
         if (qr != "")
-            si.Append("<div class='report-sheet-footer__qr'>").Append(qr).Append("</div>");
-        si.Append("</div></footer>");
-        return si.ToString();
+            sb.Append("<div class='report-sheet-footer__qr'>").Append(qr).Append("</div>");
+        sb.Append("</div></footer>");
+        return sb.ToString();
     }
 
     private static string PrintPageChrome(JsonElement pack, string? verifyUrl)
@@ -200,23 +200,23 @@ public static class ReportHtmlCompiler
         if (logoUrl == "" && LabJson.Text(lab, "name") == "" && qr == "")
             return "";
 
-        var si = new StringBuilder();
-        si.Append("<div class='report-print-chrome' aria-hidden='true'><div class='report-letterhead__brand'>");
+        var sb = new StringBuilder();
+        sb.Append("<div class='report-print-chrome' aria-hidden='true'><div class='report-letterhead__brand'>");
         if (logoUrl != "")
-            si.Append("<img class='report-logo' src='").Append(Escape(logoUrl)).Append("' alt=''/>");
-        si.Append("<div class='report-letterhead__text'><h1>").Append(Escape(LabJson.Text(lab, "name"))).Append("</h1>");
+            sb.Append("<img class='report-logo' src='").Append(Escape(logoUrl)).Append("' alt=''/>");
+        sb.Append("<div class='report-letterhead__text'><h1>").Append(Escape(LabJson.Text(lab, "name"))).Append("</h1>");
         var address = LabJson.Text(lab, "address");
         if (address == "" && lab.ValueKind == JsonValueKind.Object && lab.TryGetProperty("city", out var cityEl))
             address = cityEl.GetString() ?? "";
         if (address != "")
-            si.Append("<p class='report-contact'>").Append(Escape(address)).Append("</p>");
+            sb.Append("<p class='report-contact'>").Append(Escape(address)).Append("</p>");
         if (LabJson.Text(lab, "phone") != "")
-            si.Append("<p class='report-contact'>").Append(Escape(LabJson.Text(lab, "phone"))).Append("</p>");
-        si.Append("</div></div>");
+            sb.Append("<p class='report-contact'>").Append(Escape(LabJson.Text(lab, "phone"))).Append("</p>");
+        sb.Append("</div></div>");
         if (qr != "")
-            si.Append("<div class='report-letterhead__qr'>").Append(qr).Append("</div>");
-        si.Append("</div>");
-        return si.ToString();
+            sb.Append("<div class='report-letterhead__qr'>").Append(qr).Append("</div>");
+        sb.Append("</div>");
+        return sb.ToString();
     }
 
     private static string QrImg(string? verifyUrl)
@@ -294,50 +294,50 @@ public static class ReportHtmlCompiler
         // as self-contained HTML) with no network access.
         var qr = QrCodeHelper.DataUrl(onlineUrl);
 
-        var si = new StringBuilder();
-        si.Append("<article class='slip'>");
-        si.Append("<h1>").Append(Escape(LabJson.Text(lab, "name"))).Append("</h1>");
+        var sb = new StringBuilder();
+        sb.Append("<article class='slip'>");
+        sb.Append("<h1>").Append(Escape(LabJson.Text(lab, "name"))).Append("</h1>");
         if (LabJson.Text(lab, "address") != "")
-            si.Append("<p class='center'>").Append(Escape(LabJson.Text(lab, "address"))).Append("</p>");
+            sb.Append("<p class='center'>").Append(Escape(LabJson.Text(lab, "address"))).Append("</p>");
         if (LabJson.Text(lab, "phone") != "")
-            si.Append("<p class='center'>").Append(Escape(LabJson.Text(lab, "phone"))).Append("</p>");
-        si.Append("<div class='rule'></div>");
-        si.Append("<div class='row'><span>Invoice</span><span>").Append(Escape(LabJson.Text(invoice, "number"))).Append("</span></div>");
-        si.Append("<div class='row'><span>Date</span><span>").Append(Escape(LabJson.Text(invoice, "issued_at"))).Append("</span></div>");
-        si.Append("<div class='row'><span>Patient</span><span>").Append(Escape(LabJson.Text(patient, "name"))).Append("</span></div>");
-        si.Append("<div class='row'><span>MR</span><span>").Append(Escape(LabJson.Text(patient, "mr_id"))).Append("</span></div>");
+            sb.Append("<p class='center'>").Append(Escape(LabJson.Text(lab, "phone"))).Append("</p>");
+        sb.Append("<div class='rule'></div>");
+        sb.Append("<div class='row'><span>Invoice</span><span>").Append(Escape(LabJson.Text(invoice, "number"))).Append("</span></div>");
+        sb.Append("<div class='row'><span>Date</span><span>").Append(Escape(LabJson.Text(invoice, "issued_at"))).Append("</span></div>");
+        sb.Append("<div class='row'><span>Patient</span><span>").Append(Escape(LabJson.Text(patient, "name"))).Append("</span></div>");
+        sb.Append("<div class='row'><span>MR</span><span>").Append(Escape(LabJson.Text(patient, "mr_id"))).Append("</span></div>");
         if (LabJson.Text(patient, "referred_by") != "")
-            si.Append("<div class='row'><span>Refer by</span><span>").Append(Escape(LabJson.Text(patient, "referred_by"))).Append("</span></div>");
-        si.Append("<div class='rule'></div>");
+            sb.Append("<div class='row'><span>Refer by</span><span>").Append(Escape(LabJson.Text(patient, "referred_by"))).Append("</span></div>");
+        sb.Append("<div class='rule'></div>");
         // Item prices and the totals below are each printed from their own paisa field. Nothing
         // here recomputes them or checks that subtotal, discount, total, paid and balance agree.
         foreach (var line in LabJson.Array(receipt, "items"))
-            si.Append("<div class='row'><span>").Append(Escape(LabJson.Text(line, "name"))).Append("</span><span>")
+            sb.Append("<div class='row'><span>").Append(Escape(LabJson.Text(line, "name"))).Append("</span><span>")
                 .Append(LabFormat.Rupees(LabJson.Int(line, "price_paisa"))).Append("</span></div>");
-        si.Append("<div class='rule'></div>");
+        sb.Append("<div class='rule'></div>");
 
         // Subtotal / discount / total / paid / balance block.
-        si.Append("<div class='row'><span>Subtotal</span><span>")
+        sb.Append("<div class='row'><span>Subtotal</span><span>")
             .Append(LabFormat.Rupees(LabJson.Int(invoice, "subtotal_paisa"))).Append("</span></div>");
-        si.Append("<div class='row'><span>Discount</span><span>")
+        sb.Append("<div class='row'><span>Discount</span><span>")
             .Append(LabFormat.Rupees(LabJson.Int(invoice, "discount_paisa"))).Append("</span></div>");
-        si.Append("<div class='row'><span>Total</span><span>")
+        sb.Append("<div class='row'><span>Total</span><span>")
             .Append(LabFormat.Rupees(LabJson.Int(invoice, "total_paisa"))).Append("</span></div>");
-        si.Append("<div class='row'><span>Paid</span><span>")
+        sb.Append("<div class='row'><span>Paid</span><span>")
             .Append(LabFormat.Rupees(LabJson.Int(invoice, "paid_paisa"))).Append("</span></div>");
-        si.Append("<div class='row'><span>Balance</span><span>")
+        sb.Append("<div class='row'><span>Balance</span><span>")
             .Append(LabFormat.Rupees(LabJson.Int(invoice, "balance_paisa"))).Append("</span></div>");
-        si.Append("<div class='rule'></div>");
+        sb.Append("<div class='rule'></div>");
 
-        si.Append("<p class='center'>Scan for the online report</p>");
+        sb.Append("<p class='center'>Scan for the online report</p>");
         if (qr != "")
-            si.Append("<img src='").Append(qr).Append("' alt='Online report'/>");
+            sb.Append("<img src='").Append(qr).Append("' alt='Online report'/>");
         if (onlineUrl != "")
-            si.Append("<p class='center link'>").Append(Escape(onlineUrl)).Append("</p>");
+            sb.Append("<p class='center link'>").Append(Escape(onlineUrl)).Append("</p>");
         // The footnote paragraph is always written, and is empty when the receipt has none.
-        si.Append("<p class='footnote'>").Append(Escape(LabJson.Text(receipt, "footnote"))).Append("</p>");
-        si.Append("</article>");
-        return WrapDocument("Receipt", ReceiptCss(), si.ToString());
+        sb.Append("<p class='footnote'>").Append(Escape(LabJson.Text(receipt, "footnote"))).Append("</p>");
+        sb.Append("</article>");
+        return WrapDocument("Receipt", ReceiptCss(), sb.ToString());
     }
 
     // Prefer report_html, fall back to template_html.
